@@ -1,0 +1,56 @@
+using AutoMapper;
+using Hangfire;
+using Jalrinix.AbpExtensions.ErrorCodes;
+using Jalrinix.AbpExtensions.PermissionDefinition.Extensions;
+using Jalrinix.AuditApprove.Application.Contracts.InstanceTemp;
+using Jalrinix.AuditApprove.Application.Contracts.NodeTemp;
+using Jalrinix.AuditApprove.Domain.Shared.Enums;
+using Jalrinix.NotificationManagement.Notifications;
+using Jalrinix.PlanScheduling.Enums;
+using Jalrinix.PlanScheduling.Permissions;
+using Jalrinix.PlanScheduling.Plan;
+using Jalrinix.PlanScheduling.PlanStateTemp.Dto;
+using Jalrinix.PlanScheduling.UserTemp.Dto;
+using Jalrinix.PlanScheduling.UserTempClient;
+using Jalrinix.Services;
+using Jalrinix.Users;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+using System;
+using System.Linq;
+using System.Linq.Dynamic.Core;
+using System.Threading.Tasks;
+using Volo.Abp.Application.Dtos;
+// PlanScheduling平台状态暂存表AppService实现
+namespace Jalrinix.PlanScheduling.PlanStateTemp
+{
+    public class PlanStateTempAppService : PlanSchedulingAppService, IPlanStateTempAppService
+    {
+        private readonly Volo.Abp.Domain.Repositories.IRepository<Jalrinix.PlanScheduling.Plan.PlanSchedulingStateTemp> _planSchedulingStateTempRepository;
+        private readonly INotificationAppService _notificationAppService;
+        public PlanStateTempAppService(Volo.Abp.Domain.Repositories.IRepository<Jalrinix.PlanScheduling.Plan.PlanSchedulingStateTemp> planSchedulingStateTempRepository, 
+            INotificationAppService notificationAppService)
+        {
+            _planSchedulingStateTempRepository = planSchedulingStateTempRepository;
+            _notificationAppService = notificationAppService;
+        }
+
+
+        #region 计划暂存表用户修改
+
+        /// <summary>
+        ///  *修改
+        /// </summary>
+        public async Task Edit(Guid tempId,int EarlierWarnMinite)
+        {
+            var queryable =  await _planSchedulingStateTempRepository.GetQueryableAsync();
+            var tempEdit = queryable.FirstOrDefault(t => t.Id == tempId);
+            BackgroundJob.Delete(tempEdit.BackgroundJobId);
+            await _notificationAppService.CreateNotificationAsync(new CreateNotificationDto());
+            tempEdit.EarlierWarnMinite = EarlierWarnMinite;
+            BackgroundJob.Schedule<INotificationAppService>(t => t.CreateNotificationAsync(new CreateNotificationDto()),
+                tempEdit.BeginTime.AddMinutes(-(tempEdit.EarlierWarnMinite.Value)) - DateTime.Now);
+        }
+        #endregion
+    }
+}
