@@ -1,7 +1,5 @@
-using Jalrinix.AuditApprove.Application;
 using Jalrinix.PlanScheduling.Plan;
 using Jalrinix.PlanScheduling.Plan.Manager;
-using Jalrinix.PlanScheduling.Plans;
 using Microsoft.Extensions.Configuration;
 using Quartz;
 using System;
@@ -63,7 +61,7 @@ namespace Jalrinix.PlanScheduling.BackGroundWork
                 using (_dataFilter.Disable<IMultiTenant>())
                 {
                     var queryable = await _planSchedulingsRepository.GetQueryableAsync();
-                    var plans = queryable.Where(t => t.IsLoop && (t.State == Enums.PlanningState.PreCreate || t.State == Enums.PlanningState.Created)).ToList();
+                    var plans = queryable.Where(t => t.IsLoop && (t.State == Enums.PlanJobItemState.UnSend || t.State == Enums.PlanJobItemState.UnStart)).ToList();
                     var planIds = plans.Select(t => t.Id);
                     var queryableLoop = await _planSchedulingLoopsRepository.GetQueryableAsync();
                     planLoops = queryableLoop.Where(t => t.EndDate == null && planIds.Contains(t.PlanId)).ToList();

@@ -23,21 +23,17 @@ using Jalrinix.PlanScheduling.Plan.Dto;
 using DataPipeline.Application.Contracts.OrgaizationUnits;
 using Jalrinix.PlanScheduling.Plan.Manager;
 using Jalrinix.PlanScheduling.Plan.Dto.PlanJobGroup;
-using Jalrinix.PlanScheduling.Services;
-using Volo.Abp.Domain.Entities.Events;
 using Jalrinix.PlanScheduling.Dto;
 using Jalrinix.PlanScheduling.Filles;
 using Jalrinix.PlanScheduling.Filles.Entities;
 using Jalrinix.PlanScheduling.Plan.Manager.Dto;
 using Microsoft.EntityFrameworkCore;
-using AuditApprove.JsTree;
 using Volo.Abp.DependencyInjection;
 using Volo.Abp.Uow;
 using System.Collections;
 using Volo.Abp.Data;
 using Volo.Abp.MultiTenancy;
 using Volo.Abp.Users;
-using Jalrinix.PlanScheduling.Plan.Dto.PlanStatisticsAnalysis;
 using Volo.Abp.BackgroundWorkers;
 
 namespace Jalrinix.PlanScheduling.Plan
@@ -590,7 +586,7 @@ namespace Jalrinix.PlanScheduling.Plan
             }
             else
             {
-                var tmpRes = jobState.GetStatuDisplay();
+                var tmpRes = jobState.GetStatusDisplay();
                 status = int.Parse(tmpRes.Split(":")[0]);
                 statusDisplay = tmpRes.Split(":")[1];
             }
@@ -855,7 +851,7 @@ namespace Jalrinix.PlanScheduling.Plan
             var planState = await _planSchedulingStateRepository.FirstOrDefaultAsync(m => m.TempId == input.TempId);
             if (planState == null) return null;
             var executor = planState.Executor;
-            var statusDisplay = planState.GetStatuDisplay();
+            var statusDisplay = planState.GetStatusDisplay();
             var planStateDto = ObjectMapper.Map<PlanSchedulingState, PlanStateDto>(planState);
             planStateDto.Status = int.Parse(statusDisplay.Split(":")[0]);
             planStateDto.StatusDisplay = statusDisplay.Split(":")[1];;
@@ -1604,7 +1600,7 @@ namespace Jalrinix.PlanScheduling.Plan
                 .Where(m => m.BeginTime.Date >= input.BeginDate.Date && allTempStateIds.Contains(m.BackgroundJobId))
                 .WhereIf(input.EndDate.HasValue, m => m.CreationTime.Date <= input.EndDate!.Value.Date);
 
-            var stateList = await (from plan in await _planSchedulingsRepository.GetQueryableAsync()
+            var stateList = (from plan in (await _planSchedulingsRepository.GetQueryableAsync()).AsEnumerable()
                 join job in (await _planJobRepository.GetQueryableAsync()).Where(t => true) on plan.JobId equals
                     job.Id
                 join item in stateQuery on plan.Id equals item.PlanId
@@ -1618,13 +1614,13 @@ namespace Jalrinix.PlanScheduling.Plan
                     job,
                     dept = u
                 }).Where(m =>
-                            m.plan.Status != PlanJobItemState.Cancel
+                            m.plan.State != PlanJobItemState.Cancel
                             && m.item.Status != PlanJobStateStatus.Invalid
                             && organizationUnitIds.Contains(m.plan.DepartmentId)
                             && m.plan.UserId.Split(",").Contains(currentUser.Id.ToString() ?? "")
                             && m.item.Status != PlanJobStateStatus.Finished //未执行
                     )
-                .ToListAsync();
+                .ToList();
 
             if (stateList.Any())
             {
@@ -1772,7 +1768,7 @@ namespace Jalrinix.PlanScheduling.Plan
                     BeginTime = plan.BeginTime,
                     EndTime = plan.EndTime,
                     Status = status, //0:todo  1:doing 2:done
-                    StatusDisplay = item.Item5?.GetStatuDisplay() ?? "3:待执行",
+                    StatusDisplay = item.Item5?.GetStatusDisplay() ?? "3:待执行",
                     PlanPriorityLevel = item.Item1.PriorityLevel
                     
                 };
@@ -1844,6 +1840,30 @@ namespace Jalrinix.PlanScheduling.Plan
             await _planSchedulingStateTempRepository.UpdateAsync(tempState);
         }
     
+
+        /// <summary>
+        /// 获取用户所在部门及其上两级部门，未指定用户时为当前用户
+        /// </summary>
+        /// <param name="userId"></param>
+        /// <returns></returns>
+        protected async Task<List<HdOrganizationUnitWithDetailsDto>> GetUserOrganizationsIdsForThreeLevelAsync(Guid? userId = null)
+        {
+            var result = new List<HdOrganizationUnitWithDetailsDto>();
+            var allUnits = (await _organizationUnitAppService.GetListAllAsync()).Items;
+            foreach (var unit in await _hdUserAppService.GetOrganizationUnitsAsync((userId ?? CurrentUser.Id)!.Value))
+            {
+                var current = unit;
+                for (var level = 0; level < 3 && current != null; level++)
+                {
+                    if (result.All(t => t.Id != current.Id))
+                    {
+                        result.Add(current);
+                    }
+                    current = allUnits.FirstOrDefault(t => t.Id == current.ParentId);
+                }
+            }
+            return result;
+        }
 
         protected async Task<IList<UserData>> GetUserDatasAsyncByIds(string UserIds)
         {

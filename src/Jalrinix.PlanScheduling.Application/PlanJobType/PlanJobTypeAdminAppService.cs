@@ -1,13 +1,8 @@
 using Hangfire;
 using Jalrinix.AbpExtensions.ErrorCodes;
-using Jalrinix.AbpExtensions.PermissionDefinition.Extensions;
 using Jalrinix.PlanScheduling.Localization;
-using Jalrinix.PlanScheduling.Permissions;
 using Jalrinix.PlanScheduling.Plan;
 using Jalrinix.PlanScheduling.PlanJobType.Dto;
-using Jalrinix.PlanScheduling.Plans;
-using Jalrinix.Services;
-using Jalrinix.Users;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Localization;

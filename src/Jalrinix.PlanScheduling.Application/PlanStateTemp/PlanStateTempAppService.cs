@@ -1,24 +1,13 @@
 using AutoMapper;
 using Hangfire;
 using Jalrinix.AbpExtensions.ErrorCodes;
-using Jalrinix.AbpExtensions.PermissionDefinition.Extensions;
-using Jalrinix.AuditApprove.Application.Contracts.InstanceTemp;
-using Jalrinix.AuditApprove.Application.Contracts.NodeTemp;
-using Jalrinix.AuditApprove.Domain.Shared.Enums;
 using Jalrinix.NotificationManagement.Notifications;
 using Jalrinix.PlanScheduling.Enums;
-using Jalrinix.PlanScheduling.Permissions;
 using Jalrinix.PlanScheduling.Plan;
-using Jalrinix.PlanScheduling.PlanStateTemp.Dto;
-using Jalrinix.PlanScheduling.UserTemp.Dto;
-using Jalrinix.PlanScheduling.UserTempClient;
-using Jalrinix.Services;
-using Jalrinix.Users;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using System;
 using System.Linq;
-using System.Linq.Dynamic.Core;
 using System.Threading.Tasks;
 using Volo.Abp.Application.Dtos;
 // PlanScheduling平台状态暂存表AppService实现
@@ -48,7 +37,7 @@ namespace Jalrinix.PlanScheduling.PlanStateTemp
             BackgroundJob.Delete(tempEdit.BackgroundJobId);
             await _notificationAppService.CreateNotificationAsync(new CreateNotificationDto());
             tempEdit.EarlierWarnMinite = EarlierWarnMinite;
-            BackgroundJob.Schedule<INotificationAppService>(t => t.CreateNotificationAsync(new CreateNotificationDto()),
+            tempEdit.BackgroundJobId = BackgroundJob.Schedule<INotificationAppService>(t => t.CreateNotificationAsync(new CreateNotificationDto()),
                 tempEdit.BeginTime.AddMinutes(-(tempEdit.EarlierWarnMinite.Value)) - DateTime.Now);
         }
         #endregion

@@ -5,7 +5,6 @@ using Jalrinix.PlanScheduling.Plan.Dto;
 using Jalrinix.PlanScheduling.Dto;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using Volo.Abp.Auditing;
 using Volo.Abp.AutoMapper;
 using Volo.Abp.Modularity;
 using UserDataDto = Jalrinix.AbpExtensions.Users.UserDataDto;

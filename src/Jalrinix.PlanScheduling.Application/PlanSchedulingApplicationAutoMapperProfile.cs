@@ -3,12 +3,8 @@ using DataPipeline.Application.Contracts.OrgaizationUnits;
 using Jalrinix.PlanScheduling.Plan;
 using Jalrinix.PlanScheduling.Plan.Dto;
 using Jalrinix.AbpExtensions.Users;
-using Jalrinix.AuditApprove.AuditApprove;
-using Jalrinix.AuditApprove.AuditApprove.Dto;
-using Jalrinix.NotificationManagement.Management;
 using System.Linq;
 using System.Reflection;
-using Jalrinix.AbpExtensions.Extensions;
 using Volo.Abp.Users;
 using UserDataDto = Jalrinix.AbpExtensions.Users.UserDataDto;
 
@@ -49,5 +45,7 @@ public class PlanSchedulingApplicationAutoMapperProfile : Profile
 
         CreateMap<PlanSchedulingStateTemp, PlanSchedulingStateTempOutPut>(MemberList.Destination);
         CreateMap<PlanSchedulings, PlanSchedulingOutPut>(MemberList.Destination);
+        CreateMap<PlanSchedulingStateTemp, PlanJobStateOutput>().AutoIngnore();
+        CreateMap<PlanSchedulings, PlanJobStateOutput>().AutoIngnore();
     }
 }

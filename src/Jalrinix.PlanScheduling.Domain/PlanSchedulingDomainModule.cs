@@ -1,0 +1,8 @@
+using Volo.Abp.Modularity;
+
+namespace Jalrinix.PlanScheduling
+{
+    public class PlanSchedulingDomainModule : AbpModule
+    {
+    }
+}

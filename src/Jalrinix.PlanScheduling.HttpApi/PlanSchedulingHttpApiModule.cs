@@ -1,0 +1,9 @@
+using Volo.Abp.Modularity;
+
+namespace Jalrinix.PlanScheduling
+{
+    [DependsOn(typeof(PlanSchedulingApplicationContractsModule))]
+    public class PlanSchedulingHttpApiModule : AbpModule
+    {
+    }
+}
