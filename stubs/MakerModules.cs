@@ -51,6 +51,7 @@ namespace DataPipeline.Application.Contracts.OrgaizationUnits
 
     public interface IHdOrganizationUnitLookupAppService
     {
+        /// <summary>The unit, null when there is none.</summary>
         Task<HdOrganizationUnitWithDetailsDto> GetAsync(Guid id);
 
         /// <summary>The unit and every unit below it; all units when no id is given.</summary>
@@ -86,7 +87,7 @@ namespace DataPipeline.Application.Contracts.Users
         private List<HdIdentityUserDto> Users => _directory.Value.Users;
 
         public Task<HdOrganizationUnitWithDetailsDto> GetAsync(Guid id)
-            => Task.FromResult(Units.FirstOrDefault(u => u.Id == id) ?? throw new UserFriendlyException($"部门 {id} 不存在"));
+            => Task.FromResult(Units.FirstOrDefault(u => u.Id == id));
 
         public Task<ListResultDto<HdOrganizationUnitWithDetailsDto>> GetListAllAsync(Guid? id = null)
         {

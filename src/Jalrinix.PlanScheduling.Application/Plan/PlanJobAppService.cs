@@ -417,8 +417,7 @@ namespace Jalrinix.PlanScheduling.Plan
 
             var stateList = await (from plan in await _planSchedulingsRepository.GetQueryableAsync()
                     join job in await _planJobRepository.GetQueryableAsync() on plan.JobId equals job.Id
-                    let tempList = query.Where(m => m.PlanId == plan.Id)
-                    from item in tempList
+                    from item in query.Where(m => m.PlanId == plan.Id)
                     select new{ tempState = item, plan,job})
                 .WhereIf(endTime.HasValue,m=>m.tempState.BeginTime.Date<=endTime!.Value.Date)
                 .WhereIf(beginTime.Date<=DateTime.Now.Date,m=>m.tempState.BeginTime.Date<=DateTime.Now.Date)
@@ -1527,7 +1526,7 @@ namespace Jalrinix.PlanScheduling.Plan
                 .ToList();
             var departList = (await _organizationUnitAppService.GetListAllAsync()).Items;
             var listQuery = (from item in query
-                    join job in (await _planJobRepository.GetQueryableAsync()).Where(t => true) on item.JobId equals job.Id
+                    join job in (await _planJobRepository.GetQueryableAsync()).Where(t => true).ToList() on item.JobId equals job.Id
                     select new {item, job});
             var listQueryDepartmentTypes = (from d in listQuery.AsEnumerable()
                 join u in planJobTypes.AsEnumerable()

@@ -12,7 +12,7 @@ namespace Jalrinix.PlanScheduling.Plan.Dto
     {
         public Guid Id { get; set; }
 
-        public Guid? PlanId { get; set; }
+        public Guid PlanId { get; set; }
 
         public Guid? TempId { get; set; }
 
