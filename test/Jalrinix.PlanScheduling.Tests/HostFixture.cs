@@ -13,6 +13,12 @@ using Xunit;
 
 namespace Jalrinix.PlanScheduling.Tests
 {
+    /// <summary>One host for all the tests: Hangfire keeps its storage in a static.</summary>
+    [CollectionDefinition(nameof(HostFixture))]
+    public class HostCollection : ICollectionFixture<HostFixture>
+    {
+    }
+
     /// <summary>The real host in process, on its own in-memory database and the directory in directory.json.</summary>
     public class HostFixture : WebApplicationFactory<Program>
     {

@@ -15,7 +15,8 @@ using static Jalrinix.PlanScheduling.Tests.HostFixture;
 namespace Jalrinix.PlanScheduling.Tests
 {
     /// <summary>One test a job of the module, called over HTTP as a user would.</summary>
-    public class JobTests : IClassFixture<HostFixture>
+    [Collection(nameof(HostFixture))]
+    public class JobTests
     {
         private readonly HostFixture _host;
 
