@@ -21,7 +21,6 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Quartz;
 using Volo.Abp;
-using Volo.Abp.BackgroundWorkers.Quartz;
 using Volo.Abp.Modularity;
 using Volo.Abp.MultiTenancy;
 

@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Localization;
 using Volo.Abp.Application.Services;
 using Volo.Abp.Data;
@@ -98,9 +97,6 @@ namespace Microsoft.Extensions.DependencyInjection
             }
             return services;
         }
-
-        public static IConfiguration GetConfiguration(this IServiceCollection services)
-            => (IConfiguration)services.Last(d => d.ServiceType == typeof(IConfiguration)).ImplementationInstance!;
 
         private static void Visit(Type moduleType, List<Type> modules)
         {

@@ -10,7 +10,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using DataPipeline.Application.Contracts.OrgaizationUnits;
-using DataPipeline.Application.Contracts.Users;
 using Microsoft.Extensions.Configuration;
 using Volo.Abp;
 using Volo.Abp.Application.Dtos;
@@ -37,8 +36,6 @@ namespace DataPipeline.Application.Contracts.OrgaizationUnits
     public class HdIdentityUserDto
     {
         public Guid Id { get; set; }
-
-        public string UserName { get; set; }
 
         public string Name { get; set; }
 
