@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Text.Json;
 using System.Threading.Tasks;
 using Hangfire;
 using Jalrinix.PlanScheduling.BackGroundWork;
@@ -148,7 +149,9 @@ namespace Jalrinix.PlanScheduling.Tests
             var detail = await _host.Get($"plan-job/get-plan-detail?jobId={job}&planId={plan}&tempId={temp}");
             Assert.Equal(6, detail.GetProperty("status").GetInt32());
             Assert.Equal("已完成", detail.GetProperty("statusDisplay").GetString());
-            Assert.Equal("已巡检", (await _host.Get($"plan-job/get-work-records?stateTempId={temp}"))[0].GetProperty("content").GetString());
+            var record = (await _host.Get($"plan-job/get-work-records?stateTempId={temp}"))[0];
+            Assert.Equal("已巡检", record.GetProperty("content").GetString());
+            Assert.Equal("张三", record.GetProperty("userName").GetString());
 
             await _host.Post("plan-job/cancel-plan-state", new { stateId = state.GetProperty("id").GetGuid() });
             Assert.Equal(2, (await _host.Get($"plan-job/get-plan-exec-detail?planId={plan}")).GetProperty("items")[0].GetProperty("status").GetInt32());
@@ -188,6 +191,17 @@ namespace Jalrinix.PlanScheduling.Tests
             var state = (await _host.Post("plan-job/start-plan", new { tempId = temp })).GetProperty("id").GetGuid();
             var days = await _host.Get($"plan-job/get-user-plan-detail-by-date?beginDate={DateTime.Today:yyyy-MM-dd}");
             Assert.Contains(days.EnumerateArray().SelectMany(d => d.GetProperty("planDetails").EnumerateArray()), d => d.GetProperty("tempId").GetGuid() == state);
+
+            // 计划与排程的每一行，人员各列一次
+            var loop = await _host.NewJob("作业-日程-循环");
+            for (var i = 0; i < 2; i++)
+            {
+                await _host.NewPlan(loop, PlanInput(loop, DateTime.Now, users: new[] { U1, U2 }, cron: "0 0 9 * * ?", end: Tomorrow.AddDays(2)));
+            }
+            var rows = (await _host.Get($"plan-job/get-plan-by-date?beginDate={DateTime.Today:yyyy-MM-dd}&endDate={Tomorrow:yyyy-MM-dd}&jobId={loop}")).EnumerateArray()
+                .Concat(await _host.Temps(loop)).ToList();
+            Assert.Equal(2, rows.Count(r => r.GetProperty("tempId").ValueKind == JsonValueKind.Null));
+            Assert.All(rows, r => Assert.Equal(new[] { "张三", "李四" }, r.GetProperty("userName").GetString().Split(',').Order(StringComparer.Ordinal)));
         }
 
         [Fact]

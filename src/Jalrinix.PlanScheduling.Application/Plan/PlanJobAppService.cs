@@ -466,7 +466,7 @@ namespace Jalrinix.PlanScheduling.Plan
 
             foreach (var item in result)
             {
-                item.UserName = string.Join(",",users.Where(t => item.UserId.Contains(t.Id.ToString())).Select(t => t.Surname+t.Name));
+                item.UserName = string.Join(",",users.Where(t => item.UserId.Contains(t.Id.ToString())).DistinctBy(t => t.Id).Select(t => t.Surname+t.Name));
             }
             return result;
         }
@@ -552,7 +552,7 @@ namespace Jalrinix.PlanScheduling.Plan
             }
             foreach (var item in result)
             {
-                item.UserName = string.Join(",",users.Where(t => item.UserId.Contains(t.Id.ToString())).Select(t => t.Surname+t.Name));
+                item.UserName = string.Join(",",users.Where(t => item.UserId.Contains(t.Id.ToString())).DistinctBy(t => t.Id).Select(t => t.Surname+t.Name));
             }
             return result;
         }
@@ -997,6 +997,7 @@ namespace Jalrinix.PlanScheduling.Plan
                     recordUsers.Add(await _userMapper.FindByIdAsync(r));
                 }
             }
+            result.ForEach(r => r.UserName = recordUsers.Where(u => u?.Id == r.UserId).Select(u => u.Surname + u.Name).FirstOrDefault());
             return result;
         }
 
