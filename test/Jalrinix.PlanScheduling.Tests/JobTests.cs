@@ -196,7 +196,7 @@ namespace Jalrinix.PlanScheduling.Tests
             var loop = await _host.NewJob("作业-日程-循环");
             for (var i = 0; i < 2; i++)
             {
-                await _host.NewPlan(loop, PlanInput(loop, DateTime.Now, users: new[] { U1, U2 }, cron: "0 0 9 * * ?", end: Tomorrow.AddDays(2)));
+                await _host.Post("plan-job/create-plan", PlanInput(loop, DateTime.Now, users: new[] { U1, U2 }, cron: "0 0 9 * * ?", end: Tomorrow.AddDays(2)));
             }
             var rows = (await _host.Get($"plan-job/get-plan-by-date?beginDate={DateTime.Today:yyyy-MM-dd}&endDate={Tomorrow:yyyy-MM-dd}&jobId={loop}")).EnumerateArray()
                 .Concat(await _host.Temps(loop)).ToList();
