@@ -72,8 +72,9 @@ namespace Jalrinix.PlanScheduling.Tests
             return result.GetProperty("error").GetProperty("message").GetString();
         }
 
-        public async Task<Guid> NewJob(string name)
-            => (await Post("plan-job/create-job", new { jobName = name, isDailyScheduling = true })).GetProperty("id").GetGuid();
+        public async Task<Guid> NewJob(string name, Guid? step = null, Guid? user = null)
+            => (await Post("plan-job/create-job", new { jobName = name, isDailyScheduling = true,
+                procedureIds = step == null ? new object[0] : new[] { new { procedureId = step, procedureName = "步骤" } } }, user)).GetProperty("id").GetGuid();
 
         public static object PlanInput(Guid job, DateTime begin, bool startNow = true, Guid? dept = null, Guid[] users = null,
             string cron = null, DateTime? end = null, int? warn = null, int workHours = 1)

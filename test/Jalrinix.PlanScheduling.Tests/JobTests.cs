@@ -55,6 +55,7 @@ namespace Jalrinix.PlanScheduling.Tests
             Assert.Contains("管理员类型", names);
             Assert.DoesNotContain("自定义-改", names);
             Assert.Equal("作业类型不存在", await _host.Refused($"plan-job-type-admin/delete?id={custom}"));
+            Assert.Equal("作业类型不存在", await _host.Refused("plan-job-type-admin/update", new { id = custom, name = "已删" }));
         }
 
         [Fact]
@@ -106,6 +107,11 @@ namespace Jalrinix.PlanScheduling.Tests
             var forEdit = await _host.Get($"plan-job/get-plan-item-for-edit?planId={plan}");
             Assert.Equal("0 30 8 * * ?", forEdit.GetProperty("loop").GetProperty("mode").GetString());
             Assert.Equal("生产部", forEdit.GetProperty("departmentDisplay").GetString());
+
+            // 结束前再无触发时间的cron
+            await _host.Post("plan-job/edit-plan", new { planId = plan, jobId = job, name = "循环", beginTime = DateTime.Now, endTime = Tomorrow.AddDays(2),
+                isLoop = true, startNow = true, loop = new { mode = "0 0 9 * * ? 2020", workHours = 2 },
+                departmentIdAndUserIds = new { departMentId = DeptB, userIds = new[] { U1 } } });
         }
 
         [Fact]
@@ -137,16 +143,20 @@ namespace Jalrinix.PlanScheduling.Tests
         [Fact]
         public async Task CarryingOut_StartsCompletesAndRecordsAnOccurrence()
         {
-            var job = await _host.NewJob("作业-执行");
+            var step = Guid.NewGuid();
+            await _host.NewJob("作业-同一步骤", step);
+            var job = await _host.NewJob("作业-执行", step);
             var plan = await _host.NewPlan(job, PlanInput(job, Tomorrow.AddHours(10)));
             var temp = (await _host.Temps(job))[0].GetProperty("tempId").GetGuid();
 
             var state = await _host.Post("plan-job/start-plan", new { tempId = temp });
             Assert.Equal("执行中", state.GetProperty("statusDisplay").GetString());
             await _host.Post("plan-job/submit-job-record", new { stateTempId = temp, items = new[] { new { content = "已巡检" } } });
-            await _host.Post("plan-job/plan-complete", new { stateTempId = temp, executor = U1.ToString() });
+            await _host.Post("plan-job/plan-complete", new { stateTempId = temp, executor = U1.ToString(),
+                workflowResult = new[] { new { workflowId = step.ToString(), workflowStatus = 1 } } });
 
-            var detail = await _host.Get($"plan-job/get-plan-detail?jobId={job}&planId={plan}&tempId={temp}");
+            var detail = await _host.Get($"plan-job/get-plan-detail?jobId={job}&planId={plan}&tempId={temp}&stateId={state.GetProperty("id")}");
+            Assert.Equal(1, detail.GetProperty("procedureIds").EnumerateArray().Single().GetProperty("workflowStatus").GetInt32());
             Assert.Equal(6, detail.GetProperty("status").GetInt32());
             Assert.Equal("已完成", detail.GetProperty("statusDisplay").GetString());
             var record = (await _host.Get($"plan-job/get-work-records?stateTempId={temp}"))[0];
@@ -170,6 +180,7 @@ namespace Jalrinix.PlanScheduling.Tests
             var found = await _host.Post("plan-job/search-plan", new { userId = U1, jobId = job });
             Assert.Equal(plan, found.GetProperty("items")[0].GetProperty("planId").GetGuid());
             Assert.Equal(0, (await _host.Post("plan-job/search-plan", new { userId = U2, jobId = job })).GetProperty("totalCount").GetInt32());
+            Assert.Equal(plan, (await _host.Post("plan-job/search-plan", new { jobId = job })).GetProperty("items")[0].GetProperty("planId").GetGuid());
             Assert.Equal(0, (await _host.Get($"plan-job/get-plan-exec-detail?planId={plan}")).GetProperty("totalCount").GetInt32());
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Text.Json;
 using System.Threading.Tasks;
 using Xunit;
 using static Jalrinix.PlanScheduling.Tests.HostFixture;
@@ -53,6 +54,10 @@ namespace Jalrinix.PlanScheduling.Tests
             // 部门内的计划：三级以内可选，100次以内的循环可建
             await _host.Post("plan-job/create-plan", PlanInput(job, Tomorrow, users: new Guid[0], cron: "0 0 9 * * ?", end: Tomorrow.AddDays(20)));
             Assert.Equal(20, (await _host.Temps(job)).Length);
+
+            // 结束前再无触发时间的cron：计划照建，不添排程
+            await _host.Post("plan-job/create-plan", PlanInput(job, Tomorrow, cron: "0 0 9 * * ? 2020", end: Tomorrow.AddDays(3)));
+            Assert.Equal(20, (await _host.Temps(job)).Length);
         }
 
         [Fact]
@@ -77,6 +82,8 @@ namespace Jalrinix.PlanScheduling.Tests
             var temp = (await _host.Temps(job))[0].GetProperty("tempId").GetGuid();
             await _host.Post("plan-job/start-plan", new { tempId = temp });
             Assert.Equal("当前用户不可以标记当前计划", await _host.Refused("plan-job/plan-complete", new { stateTempId = temp }, U2));
+            Assert.Equal("WorkflowId参数错误", await _host.Refused("plan-job/plan-complete",
+                new { stateTempId = temp, workflowResult = new[] { new { workflowId = Guid.NewGuid().ToString() } } }));
             await _host.Post("plan-job/plan-complete", new { stateTempId = temp });
             Assert.Equal("StateTempId参数错误", await _host.Refused("plan-job/plan-complete", new { stateTempId = Guid.NewGuid() }));
 
@@ -88,6 +95,29 @@ namespace Jalrinix.PlanScheduling.Tests
             await _host.Post("plan-job/start-plan", new { tempId = startedTemp });
             Assert.Equal("排程已经启动！", await _host.Refused($"plan-job/remove-plan-by-temp-state-id?tempStateId={startedTemp}"));
             Assert.Equal("排程不存在！", await _host.Refused($"plan-job/remove-plan-by-temp-state-id?tempStateId={Guid.NewGuid()}"));
+        }
+    
+        [Fact]
+        public async Task CalendarAndMyTasks_GiveEachRowItsStepsCreatorAndOwnState()
+        {
+            // 未发布计划的一行也列出作业步骤
+            var step = Guid.NewGuid();
+            var unsent = await _host.NewJob("作业-未发布的步骤", step);
+            await _host.Post("plan-job/create-plan", PlanInput(unsent, Tomorrow.AddHours(10), startNow: false));
+            var row = (await _host.Get($"plan-job/get-plan-by-date?beginDate={Tomorrow:yyyy-MM-dd}&endDate={Tomorrow:yyyy-MM-dd}&jobId={unsent}")).EnumerateArray().Single();
+            Assert.Equal(step, row.GetProperty("procedureIds").EnumerateArray().Single().GetProperty("procedureId").GetGuid());
+
+            // 李四建的循环计划：张三完成其中一次，其余各次仍在张三的任务中，创建人是李四
+            var job = await _host.NewJob("作业-我的任务", user: U2);
+            await _host.Post("plan-job/create-plan", PlanInput(job, DateTime.Now, cron: "0 0 9 * * ?", end: Tomorrow.AddDays(3)), U2);
+            async Task<JsonElement[]> Tasks() => (await _host.Get($"plan-job/get-plan-by-user-and-day?beginDate={Tomorrow:yyyy-MM-dd}&endDate={Tomorrow.AddDays(3):yyyy-MM-dd}"))
+                .EnumerateArray().Where(t => t.GetProperty("jobName").GetString() == "作业-我的任务").ToArray();
+            var first = (await Tasks())[0].GetProperty("tempId").GetGuid();
+            await _host.Post("plan-job/start-plan", new { tempId = first });
+            await _host.Post("plan-job/plan-complete", new { stateTempId = first });
+            var tasks = await Tasks();
+            Assert.Equal(new[] { Tomorrow.AddDays(1).AddHours(9), Tomorrow.AddDays(2).AddHours(9) }, tasks.Select(t => t.GetProperty("beginTime").GetDateTime()));
+            Assert.All(tasks, t => Assert.Equal("四", t.GetProperty("creatorName").GetString()));
         }
     }
 }

@@ -262,6 +262,7 @@ namespace Jalrinix.PlanScheduling.Plan
                             planstart = nextTime.Value;
                             dd += 1;
                         }
+                        else break;
                     }
                 }
                 #endregion
@@ -380,7 +381,7 @@ namespace Jalrinix.PlanScheduling.Plan
             var tempStateList = await GetPlanTempStateByDate(input.BeginDate,list, input.EndDate, input.JobId,input.OnlySelf,input.DepartmentId);
             tempStateList = tempStateList.OrderBy(m => m.BeginTime).ToList();
             var worlItems = (await _planJobWorkItemRepository.GetQueryableAsync())
-                .Where(m => tempStateList.Select(r => r.JobId).Contains(m.JobId));
+                .Where(m => result.Select(r => r.JobId).Contains(m.JobId));
             result.AddRange(tempStateList);
             foreach (var item in result)
             {
@@ -688,7 +689,11 @@ namespace Jalrinix.PlanScheduling.Plan
             foreach (var item in input.WorkflowResult)
             {
                 var workItem = await _planJobWorkItemRepository.FirstOrDefaultAsync(t =>
-                    t.ProcedureId == Guid.Parse(item.WorkflowId));
+                    t.JobId == state.JobId && t.ProcedureId == Guid.Parse(item.WorkflowId));
+                if (workItem == null)
+                {
+                    throw new UserFriendlyException("WorkflowId参数错误");
+                }
                 workItem.WorkflowStatus = item.WorkflowStatus;
                 workItem.WorkflowIdentity = item.workflowIdentity;
                 workItem.StateId = state.Id;
@@ -859,6 +864,7 @@ namespace Jalrinix.PlanScheduling.Plan
             return planStateDto;
         }
 
+        [Authorize(PlanSchedulingPermissions.PlanSchedulingManage.LaunchPlanScheduling)]
         public async Task SendPlanBatch(SendPlanBatchInput input)
         {
             if (input.JobId.HasValue)
@@ -1329,6 +1335,7 @@ namespace Jalrinix.PlanScheduling.Plan
                             planstart = nextTime.Value;
                             dd += 1;
                         }
+                        else break;
                     }
                 }
                 #endregion
@@ -1497,7 +1504,7 @@ namespace Jalrinix.PlanScheduling.Plan
         public async Task<PagedResultDto<PlanJobOutput>> SearchPlan(SearchPlanInput input)
         {
             var result = new PagedResultDto<PlanJobOutput>();
-            var org = (await _hdUserAppService.GetOrganizationUnitsAsync(input.UserId!.Value)).FirstOrDefault();
+            var org = input.UserId.HasValue ? (await _hdUserAppService.GetOrganizationUnitsAsync(input.UserId.Value)).FirstOrDefault() : null;
             var query = (await _planSchedulingsRepository.GetQueryableAsync())
                 .WhereIf(input.JobId.HasValue, m => m.JobId == input.JobId)
                 .WhereIf(input.DepartmentId.HasValue, m => m.DepartmentId == input.DepartmentId)
@@ -1526,7 +1533,7 @@ namespace Jalrinix.PlanScheduling.Plan
             var planJobTypes =(await _jobTypeRepository.GetQueryableAsync()).Where(t => true)
                 .ToList();
             var departList = (await _organizationUnitAppService.GetListAllAsync()).Items;
-            var listQuery = (from item in query
+            var listQuery = (from item in query.AsEnumerable()
                     join job in (await _planJobRepository.GetQueryableAsync()).Where(t => true).ToList() on item.JobId equals job.Id
                     select new {item, job});
             var listQueryDepartmentTypes = (from d in listQuery.AsEnumerable()
@@ -1714,7 +1721,7 @@ namespace Jalrinix.PlanScheduling.Plan
                         join jobType  in await _jobTypeRepository.GetQueryableAsync() on job.TaskType equals jobType.Id 
                             into jobtypejoin
                         from u in jobtypejoin.DefaultIfEmpty()
-                        let state =  _planSchedulingStateRepository.FirstOrDefault(e => e.PlanId == plan.Id
+                        let state =  _planSchedulingStateRepository.FirstOrDefault(e => e.PlanId == plan.Id && e.TempId == item.Id
                                         && (e.Status == PlanJobStateStatus.Cancel
                                             || e.Status == PlanJobStateStatus.Finished))
                         select new
@@ -1762,7 +1769,7 @@ namespace Jalrinix.PlanScheduling.Plan
                     UserId = jobPlan.UserId,
                     UserName = (string.Join(",",from us in await GetUserDataByDepartIdAndUserIdstr(item.Item2.DepartmentId, item.Item2.UserId) select us.Name)),
                     CreatorId = creator,
-                    CreatorName = (await _planJobManager.FindUser(user.Id))?.Name,
+                    CreatorName = (await _planJobManager.FindUser(creator))?.Name,
                     Remark = jobPlan.Remark,
                     Desc = job.Desc,
                     BeginTime = plan.BeginTime,

@@ -53,6 +53,10 @@ namespace Jalrinix.PlanScheduling.PlanJobType
         public async Task UpdateAsync(PlanJobTypeUpdateDto planJobTypeUpdateDto)
         {
             var planJobType = await _planJobTypeRepository.FindAsync(t => t.Id == planJobTypeUpdateDto.Id);
+            if (planJobType == null)
+            {
+                throw new JalrizoUserFriendlyException(_stringLocalizer["JobTypeNotExists"]);
+            }
             planJobType.Name = planJobTypeUpdateDto.Name;
             await _planJobTypeRepository.UpdateAsync(planJobType);
         }

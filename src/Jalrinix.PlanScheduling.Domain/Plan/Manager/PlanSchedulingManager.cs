@@ -146,6 +146,10 @@ namespace Jalrinix.PlanScheduling.Plan.Manager
                 Executor = string.Empty,
                 PriorityLevel = temp.PriorityLevel
             });
+            if (!string.IsNullOrWhiteSpace(temp.BackgroundJobId))
+            {
+                BackgroundJob.Delete(temp.BackgroundJobId);
+            }
             await _tempStateRepository.DeleteAsync(temp);
         }
 
