@@ -96,7 +96,7 @@ namespace Jalrinix.PlanScheduling.Tests
             Assert.Equal("排程已经启动！", await _host.Refused($"plan-job/remove-plan-by-temp-state-id?tempStateId={startedTemp}"));
             Assert.Equal("排程不存在！", await _host.Refused($"plan-job/remove-plan-by-temp-state-id?tempStateId={Guid.NewGuid()}"));
         }
-    
+
         [Fact]
         public async Task CalendarAndMyTasks_GiveEachRowItsStepsCreatorAndOwnState()
         {
