@@ -118,8 +118,8 @@ namespace Jalrinix.PlanScheduling.Tests
         public async Task PublishCancelAndDelete_ChangeThePlansAndTheirOccurrences()
         {
             var job = await _host.NewJob("作业-发布");
-            await _host.Post("plan-job/create-plan", PlanInput(job, Tomorrow.AddHours(10), startNow: false));
-            await _host.Post("plan-job/create-plan", PlanInput(job, Tomorrow.AddHours(11), startNow: false));
+            await _host.Post("plan-job/create-plan", PlanInput(job, Tomorrow.AddHours(10), startNow: false, warn: 10));
+            await _host.Post("plan-job/create-plan", PlanInput(job, Tomorrow.AddHours(11), startNow: false, warn: 10));
             Assert.Empty(await _host.Temps(job));
             var plans = await _host.PlanList(job);
             await _host.Post("plan-job/send-plan", new { planId = plans[0].GetProperty("planId").GetGuid() });
@@ -128,7 +128,12 @@ namespace Jalrinix.PlanScheduling.Tests
             Assert.Equal(2, temps.Length);
             Assert.All(await _host.PlanList(job), p => Assert.Equal(1, p.GetProperty("state").GetInt32()));
 
+            var reminder = (await Temp(temps[0].GetProperty("tempId").GetGuid())).BackgroundJobId;
             await _host.Post($"plan-job/remove-plan-by-temp-state-id?tempStateId={temps[0].GetProperty("tempId")}");
+            using (var connection = JobStorage.Current.GetConnection())
+            {
+                Assert.Equal("Deleted", connection.GetStateData(reminder).Name);
+            }
             var cancelled = temps[1].GetProperty("planId").GetGuid();
             await _host.Post($"plan-job/cancel-all?planId={cancelled}");
             Assert.Empty(await _host.Temps(job));

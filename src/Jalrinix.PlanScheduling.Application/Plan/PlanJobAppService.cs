@@ -788,11 +788,6 @@ namespace Jalrinix.PlanScheduling.Plan
             }
 
             
-            if (!string.IsNullOrWhiteSpace(tempState.BackgroundJobId))
-            {
-                BackgroundJob.Delete(tempState.BackgroundJobId);
-            }
-
             await _planJobManager.CancelPlan(tempStateId, user.UserName, user.Id,CurrentTenant.Id);
         }
 
